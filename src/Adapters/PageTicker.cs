@@ -3,7 +3,6 @@
  * check its script. A failure is logged once and does not stop later frames.
  */
 using System;
-using BepInEx.Unity.IL2CPP.Utils;
 using FullQueue.Core;
 using UnityEngine;
 
