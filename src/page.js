@@ -31,7 +31,7 @@
         '#slfq-bar img{display:block;width:32px;height:32px;margin:auto}' +
         '#slfq-bar .slfq-big img{width:56px;height:56px}' +
         '#slfq-bar [data-slfq-cancel]{cursor:pointer}' +
-        '#slfq-bar .slfq-ai{color:#8cf;margin-left:2px}' +
+        '#slfq-bar .slfq-ai{color:#8cf;margin-right:2px}' +
         '#slfq-bar .slfq-track{height:4px;margin-top:4px;background:#333}' +
         '#slfq-bar .slfq-fill{height:100%;background:#fc3}' +
         '@keyframes slfq-empty{to{width:0}}';
@@ -45,12 +45,13 @@
         return element;
     }
 
-    /** The icon, the name and the AI mark of an entry; a click cancels it when it may. */
+    /** The icon, the AI mark and the name of an entry; the mark goes first, so a long name that is cut
+     * off in a slot does not hide it. A click cancels the entry when it may. */
     function entryBox(entry, className) {
         const box = add('div', className);
         if (entry.showIcon) add('img', 'slfq-icon', box).src = entry.icon;
-        add('span', 'slfq-name', box).textContent = entry.name;
         if (entry.isAiDriven) add('span', 'slfq-ai', box).textContent = '\u2699';
+        add('span', 'slfq-name', box).textContent = entry.name;
         if (entry.isCancellable && entry.parentId > 0) box.dataset.slfqCancel = String(entry.parentId);
         return box;
     }
@@ -85,7 +86,8 @@
         bar.style.display = current || queue.length ? '' : 'none';
     };
 
-    /** The game's bar keeps the width its first five entries take, and stops wrapping. */
+    /** The game's bar keeps the width its first five entries take, and stops wrapping; its entries keep
+     * their own size, since flex items would shrink to fit in that width instead of scrolling. */
     function fitGameBars() {
         document.querySelectorAll(GAME_BAR).forEach(bar => {
             const entries = bar.children;
@@ -94,6 +96,7 @@
             bar.style.flexWrap = 'nowrap';
             bar.style.whiteSpace = 'nowrap';
             bar.style.overflowX = 'hidden';
+            for (const entry of entries) entry.style.flexShrink = '0';
             const width = entries[SLOTS_SHOWN].offsetLeft - entries[0].offsetLeft;
             if (width > 0) bar.style.maxWidth = width + 'px';
         });

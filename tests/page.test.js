@@ -54,6 +54,9 @@ test('shows the current order with its progress, then each waiting order; null r
     const slots = [...document.querySelectorAll('.slfq-slot')].map(slot =>
         [slot.querySelector('.slfq-name').textContent, !!slot.querySelector('img'), !!slot.querySelector('.slfq-ai')]);
     assert.deepStrictEqual(slots, [['Order 5', true, true], ['Order 6', false, false]]);
+    // The mark comes before the name, so a name cut off in its slot does not hide it.
+    assert.deepStrictEqual([...document.querySelector('.slfq-slot').children].map(child => child.className),
+        ['slfq-icon', 'slfq-ai', 'slfq-name']);
 
     window.__slfqPre([entry(5)], null);
     assert.strictEqual(document.querySelector('.slfq-big'), null);
@@ -92,6 +95,8 @@ test('past five slots, the countdown bar and the game bar keep five wide and scr
     document.body.appendChild(gameBar);
     await new Promise(resolve => setTimeout(resolve, 0));
     assert.strictEqual(gameBar.style.maxWidth, '300px');
+    // Flex items would shrink into that width instead of scrolling.
+    assert.ok([...gameBar.children].every(slot => slot.style.flexShrink === '0'));
     assert.strictEqual(wheel(window, gameBar.children[6]), true);
     assert.strictEqual(gameBar.scrollLeft, 40);
 });
