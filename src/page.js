@@ -91,6 +91,8 @@
     function fitGameBars() {
         document.querySelectorAll(GAME_BAR).forEach(bar => {
             const entries = bar.children;
+            // Clearing the max width clamps the scroll to 0; keep where the wheel left it.
+            const scrolled = bar.scrollLeft;
             bar.style.maxWidth = '';
             if (entries.length <= SLOTS_SHOWN) return;
             bar.style.flexWrap = 'nowrap';
@@ -99,6 +101,7 @@
             for (const entry of entries) entry.style.flexShrink = '0';
             const width = entries[SLOTS_SHOWN].offsetLeft - entries[0].offsetLeft;
             if (width > 0) bar.style.maxWidth = width + 'px';
+            bar.scrollLeft = scrolled;
         });
     }
 
