@@ -85,7 +85,7 @@ public sealed class JobTests
             Host.Prefix + "expedition: new orders now join the queue instead of replacing it",
             Host.Prefix + "expedition: the game already queues orders here, nothing changed",
             Host.Prefix + "tutorial: left to the game",
-            Host.Prefix + "could not tell what kind of game this is: left to the game",
+            Host.Prefix + "home: left to the game",
         }, lines);
     }
 

@@ -1,6 +1,6 @@
 /*
- * Maps the world mode to a place: Normal mode counts as the prologue only before the disaster, and
- * a null or any other mode is Unknown.
+ * Maps the world mode to a place: Normal mode counts as the prologue before the disaster and as home
+ * after it, and a null or any other mode is Unknown.
  */
 namespace FullQueue.Core
 {
@@ -11,7 +11,7 @@ namespace FullQueue.Core
         {
             WorldMode.Expedition => Place.Expedition,
             WorldMode.Tutorial => Place.Tutorial,
-            WorldMode.Normal => isBeforeDisaster ? Place.Prologue : Place.Unknown,
+            WorldMode.Normal => isBeforeDisaster ? Place.Prologue : Place.Home,
             _ => Place.Unknown,
         };
     }
