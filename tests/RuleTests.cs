@@ -1,7 +1,7 @@
 /*
  * Tests of the rules the jobs rest on, one path each: where orders queue, the bar's text, an order's
  * progress, the page's cancel message, when the countdown queue counts as changed, when the page
- * script is probed or sent, store counts, the kept texts and the mod log's trim.
+ * script is probed or sent, store counts, the kept texts and the mod log's trim and stamp.
  */
 using System.Globalization;
 using System.IO;
@@ -179,10 +179,19 @@ public sealed class RuleTests
         string small = Path.Combine(folder, "small.log"), big = Path.Combine(folder, "big.log");
         File.WriteAllText(small, new string('s', 1024 * 1024));
         File.WriteAllText(big, new string('b', 1500 * 1000));
-        new FullQueueLog(new ManualLogSource("tests"), small).WriteFileOnly("last");
-        new FullQueueLog(new ManualLogSource("tests"), big).WriteFileOnly("last");
-        for (int tries = 0; tries < 200 && !(File.ReadAllText(small).EndsWith("last\n") && File.ReadAllText(big).EndsWith("last\n")); tries++)
-            Thread.Sleep(25);
+        // The stamp's year stays the common one where the player's calendar counts another.
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            new FullQueueLog(new ManualLogSource("tests"), small).WriteFileOnly("last");
+            new FullQueueLog(new ManualLogSource("tests"), big).WriteFileOnly("last");
+            for (int tries = 0; tries < 200 && !(File.ReadAllText(small).EndsWith("last\n") && File.ReadAllText(big).EndsWith("last\n")); tries++)
+                Thread.Sleep(25);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
         Assert.StartsWith(new string('s', 1024 * 1024) + "20", File.ReadAllText(small));
         Assert.StartsWith(new string('b', 200 * 1024) + "20", File.ReadAllText(big));
     }

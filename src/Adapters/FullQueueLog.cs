@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using BepInEx.Logging;
@@ -108,7 +109,7 @@ internal sealed class FullQueueLog
         {
             // The UTC stamp taken at queue time is turned into local time only when the line is
             // written.
-            _lines.Append(line.At.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(' ').Append(line.Message).Append(Environment.NewLine);
+            _lines.Append(line.At.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append(' ').Append(line.Message).Append(Environment.NewLine);
         }
 
         if (_lines.Length > 0)
