@@ -174,9 +174,9 @@ internal static class CountdownBar
         // cancel are dropped.
         while (Messages.TryDequeue(out var message))
         {
-            if (CountdownPage.TryReadCancel(message, out var queryKey))
+            if (CountdownPage.TryReadCancel(message, out var parentId))
             {
-                EventDispatcherTools.NotifyGlobal((EnumNotify_Action)6019, queryKey);
+                EventDispatcherTools.NotifyGlobal((EnumNotify_Action)6019, parentId);
             }
         }
     }
@@ -428,19 +428,19 @@ internal static class CountdownBar
         }
 
         var action = source.CurrentAction;
-        var isPrinting = action != null && action.ActionId == actionId;
+        var isActionOfOrder = action != null && action.ActionId == actionId;
         var task = source.CurrentTaskBt;
         // The BT effect progress is used only when there is no store count, the current action is
         // this order and a task is running. Otherwise, or when the world or manager is missing,
         // the fraction is 1.
         var fraction = store == null
-            && isPrinting && task > 0
+            && isActionOfOrder && task > 0
                 ? GameSingleton.Existing<BattleLogicWorld>()?._BTEffectManager?.GetProgress(task) ?? 1
                 : 1f;
         // Minutes are converted only when there is no store count and the current action is this
         // order. Otherwise they stay 0.
-        var minutes = store == null && isPrinting ? Toolset.GetGameTime_Float(during) : 0;
-        return OrderProgress.Of(store, during, isPrinting, fraction, minutes);
+        var minutes = store == null && isActionOfOrder ? Toolset.GetGameTime_Float(during) : 0;
+        return OrderProgress.Of(store, during, isActionOfOrder, fraction, minutes);
     }
 
     /// <summary>
