@@ -31,7 +31,7 @@ namespace FullQueue.Core
         }
 
         public StoreCount? Of(long parentId) =>
-            _counts.TryGetValue(parentId, out var count) ? count : (StoreCount?)null;
+            _counts.TryGetValue(parentId, out var count) ? count : null;
 
         public void Clear()
         {
