@@ -35,7 +35,7 @@ public sealed class Plugin : BasePlugin
     {
         if (!OptionalLive.IsToolkitInstalled)
         {
-            Log.LogInfo("Exiled's Toolkit is not installed, so settings are read once at start. Install Toolkit 0.4.0 or newer to change settings in game without a restart.");
+            Log.LogInfo(OptionalLive.MissingNote);
         }
 
         // Only the value is kept, read once here, so a change to this setting is seen at the next
@@ -174,7 +174,7 @@ public sealed class Plugin : BasePlugin
         texts.Use(new TableKey(1L, 1, 1L, 1, 0));
         texts.Keep(1, new ActionText("icon", "name"));
         texts.TryGet(1, out _);
-        keeper.TakeReply("window.__slfullqueue?'slfq:on':'slfq:off'");
-        keeper.Tick(700L);
+        keeper.TakeReply(ScriptKeeper.ProbeScript);
+        keeper.Tick(ScriptKeeper.FirstCheckMs);
     }
 }

@@ -37,8 +37,8 @@ namespace FullQueue.Adapters;
 internal static class CountdownBar
 {
     /// <summary>
-    /// This is the key that PatchKit.Fail uses to log a failure once. SyncQueue passes the same
-    /// text as a literal, so both share one report.
+    /// This is the key that PatchKit.Fail uses to log a failure once, so SyncQueue, NewCountdown
+    /// and KeepStoreCount share one report.
     /// </summary>
     private const string Doing = "showing the queue on the countdown screen, the countdown shows no queue as in the game";
     /// <summary>
@@ -329,7 +329,7 @@ internal static class CountdownBar
             // Forgetting here makes the next sync try again, instead of treating the failed stamp
             // as shown.
             Shown.Forget();
-            PatchKit.Fail("showing the queue on the countdown screen, the countdown shows no queue as in the game", ex);
+            PatchKit.Fail(Doing, ex);
         }
     }
 
@@ -386,7 +386,7 @@ internal static class CountdownBar
         }
 
         // If Extend returns null, an empty list is sent.
-        Send(QueueBar.Extend("[]", Slots) ?? "[]", QueueBar.CurrentText(current));
+        Send(QueueBar.Extend(CountdownPage.EmptyQueue, Slots) ?? CountdownPage.EmptyQueue, QueueBar.CurrentText(current));
     }
 
     /// <summary>
@@ -422,7 +422,7 @@ internal static class CountdownBar
         var store = Counts.Of(parentId);
         // Without a store count, and with the table's During at 100 or below, no progress is
         // shown.
-        if (store == null && during <= 100)
+        if (store == null && during <= OrderProgress.ShortestTimed)
         {
             return OrderProgress.None;
         }
@@ -452,7 +452,7 @@ internal static class CountdownBar
         Shown.Forget();
         _playerId = 0;
         // Both arguments are the script text null, which is the clear call for the page.
-        _pending = CountdownPage.ShowCall("null", "null");
+        _pending = CountdownPage.ShowCall(CountdownPage.NoQueue, CountdownPage.NoQueue);
         // Clearing LastCall keeps later syncs from queuing the clear again.
         LastCall = null;
     }
@@ -499,7 +499,7 @@ internal static class CountdownBar
             Shown.Forget();
             Counts.Clear();
             _playerId = 0;
-            Send("[]");
+            Send(CountdownPage.EmptyQueue);
         }
         catch (Exception ex)
         {
@@ -527,7 +527,7 @@ internal static class CountdownBar
     /// <summary>
     /// Queues a script for the web UI from the game thread: the page keeper sends it.
     /// </summary>
-    private static void Send(string queueText, string currentText = "null")
+    private static void Send(string queueText, string currentText = CountdownPage.NoQueue)
     {
         // The same script becomes both the pending send and LastCall. A non-null LastCall marks
         // that something is shown.

@@ -132,7 +132,7 @@ namespace FullQueue.Adapters
             // The source and parent lists may be shorter than the id list. Each is read only below
             // its own count.
             int auto = sourceTypes != null ? sourceTypes.Count : 0;
-            // Example: with 8 orders and 6 parent ids, orders 5 gets parentIds[5], while orders 6
+            // Example: with 8 orders and 6 parent ids, order 5 gets parentIds[5], while orders 6
             // and 7 get 0.
             int parents = parentIds != null ? parentIds.Count : 0;
             // The static list is reused on every update, so it is cleared first; otherwise slots
@@ -140,7 +140,7 @@ namespace FullQueue.Adapters
             PastGameSlots.Clear();
             // Starts at index 5, past the five the game fills, and adds one slot per remaining
             // order.
-            for (int i = 5; i < orderCount; i++)
+            for (int i = QueueBar.GameSlots; i < orderCount; i++)
             {
                 ActionText text = TextOf(actions, actionIds[i]);
                 // An order with no readable text still takes a Blank slot, so later orders keep

@@ -48,7 +48,7 @@ namespace FullQueue.Adapters
                 case ScriptStep.Probe:
                     // The expression answers 'slfq:on' when window.__slfullqueue is set and
                     // 'slfq:off' otherwise. ProbeSent is told only when the run went through.
-                    if (Run("window.__slfullqueue?'slfq:on':'slfq:off'", _onProbeReply))
+                    if (Run(ScriptKeeper.ProbeScript, _onProbeReply))
                         _keeper.ProbeSent();
                     return;
                 case ScriptStep.Install: Install(); return;
